@@ -17,6 +17,7 @@ public class MultiPagePDFOCR
     string mOutputPath;
 	Document document;
 	PdfWriter writer;
+	FileStream mFs;
     OCR.LorlevoLanguage mLang;
 	bool mTrial;
 	bool mOCR;
@@ -40,8 +41,8 @@ public class MultiPagePDFOCR
 			// With zero margins the page offsets below depend only on trialSize.
 			document.SetMargins(0, 0, 0, 0);
 	        
-			FileStream fs = new FileStream(mOutputPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
-			writer = PdfWriter.GetInstance(document, fs);
+			mFs = new FileStream(mOutputPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+			writer = PdfWriter.GetInstance(document, mFs);
 			if(mTrial)
 			{
 			    BaseFont bf1 = BaseFont.CreateFont( BaseFont.HELVETICA, BaseFont.CP1252, false);
@@ -173,7 +174,9 @@ public class MultiPagePDFOCR
                     imgFormat = System.Drawing.Imaging.ImageFormat.Tiff;
                     break;
             }
-            iTextSharp.text.Image img2 = iTextSharp.text.Image.GetInstance(img, imgFormat);
+            MemoryStream ms = new MemoryStream();
+            img.Save(ms, imgFormat);
+            iTextSharp.text.Image img2 = iTextSharp.text.Image.GetInstance(ms.ToArray());
             // Points per image pixel. For example, at 300 dpi this is 0.24.
             float dpiX = 72/img.HorizontalResolution;
             float dpiY = 72/img.VerticalResolution;
@@ -293,6 +296,8 @@ public class MultiPagePDFOCR
 		}
 		finally
 		{
+			if(mFs!=null)
+				mFs.Close();
 		}
 
 		return "OK";
