@@ -266,10 +266,12 @@ public class MultiPagePDFOCR
 			}
 			catch(Exception ex)
 			{
-				// Closing a document with no pages throws. In that case a 1-point text page is
-				// added so the file can still be closed, and "OK" is returned.
+				// Closing a document with no pages throws and leaves it closed. In that case the
+				// file is begun again and a 1-point text page is added, and "OK" is returned.
 				if(ex.Message == "The document has no pages.")
 				{
+					mFs.Close();
+					BeginWrite();
 					document.NewPage();
 
 		            PdfContentByte cb = writer.DirectContent;

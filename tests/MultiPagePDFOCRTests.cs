@@ -88,6 +88,19 @@ namespace GarraLix
 		}
 
 		[Fact]
+		public void EndWriteWithNoPageMakesAReadablePdf()
+		{
+			string pdf = Path.Combine(mDir, "nopage.pdf");
+			MultiPagePDFOCR w = new MultiPagePDFOCR(pdf, OCR.LorlevoLanguage.wl_ENGLISH, "", false);
+			Assert.Equal("OK", w.BeginWrite());
+			Assert.Equal("OK", w.EndWrite());
+			PdfReader reader = new PdfReader(pdf);
+			Assert.Equal(1, reader.NumberOfPages);
+			Assert.Contains("(ABC)Tj", Content(reader, 1));
+			reader.Close();
+		}
+
+		[Fact]
 		public void OCRItReadsWordsInOrderWithBoxesInsideTheImage()
 		{
 			string img = Page("p5", "Quick brown fox");
