@@ -66,6 +66,7 @@ public class MultiPagePDFOCR
 	{
 		string retVal = "OK";
     	float trialSize;
+		Bitmap img=null;
 		// Reserves 3 points at the top of each page for the trial header.
 		if(mTrial)
 			trialSize = 3f;
@@ -139,7 +140,6 @@ public class MultiPagePDFOCR
 		            retVal="OCRERROR"+ex.Message;
 		        }
 		    }
-			Bitmap img=null;
 			for(i=0;i<5;)
 			{
 				try
@@ -181,10 +181,10 @@ public class MultiPagePDFOCR
             float dpiX = 72/img.HorizontalResolution;
             float dpiY = 72/img.VerticalResolution;
 
-            // The scale uses only the vertical resolution. For example, at 300 dpi 72/300*100
+            // Each side is scaled by its own resolution. For example, at 300 dpi 72/300*100
             // gives 24%, so 2480 pixels become 595.2 points.
             float fac = (float)72/img.VerticalResolution*100;
-            img2.ScalePercent(fac);
+            img2.ScalePercent((float)72/img.HorizontalResolution*100, fac);
             float resizeY = iTextSharp.text.PageSize.A4.Height-document.TopMargin-document.BottomMargin-trialSize;
             float resizeX = iTextSharp.text.PageSize.A4.Width-document.LeftMargin-document.RightMargin;
 
@@ -194,7 +194,9 @@ public class MultiPagePDFOCR
             {
                 float tmpX = img2.ScaledWidth;
                 float tmpY = img2.ScaledHeight;
-                img2.ScaleToFit(resizeX, resizeY);
+                // Both sides shrink by one ratio, so an image with two resolutions keeps its shape.
+                float shrink = Math.Min(resizeX/tmpX, resizeY/tmpY);
+                img2.ScaleAbsolute(tmpX*shrink, tmpY*shrink);
                 
                 // After shrinking, both factors are multiplied by the shrink ratio so word boxes
                 // stay aligned with the scaled image.
@@ -223,7 +225,8 @@ public class MultiPagePDFOCR
                         if(fontY==0)
                             fontY=.1F;
                         cb.SetFontAndSize(bf, fontY);
-                        float x = oneWord.Left*dpiX;
+                        // The image is right-aligned below, so x starts at its left edge.
+                        float x = iTextSharp.text.PageSize.A4.Width-img2.ScaledWidth-document.LeftMargin+oneWord.Left*dpiX;
                         float y = oneWord.Top*dpiY;
                         // Flips from top-down image coordinates to PDF's bottom-up ones, with the
                         // baseline one font height below the box top.
@@ -251,6 +254,8 @@ public class MultiPagePDFOCR
         }
 		catch(Exception ex)
 		{
+            if(img!=null)
+                img.Dispose();
             return ex.Message;
 		}
         return retVal;

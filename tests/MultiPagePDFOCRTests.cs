@@ -2,8 +2,10 @@ using System;
 using System.Collections;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using iTextSharp.text.pdf;
 using Xunit;
 
@@ -33,6 +35,26 @@ namespace GarraLix
 			return path;
 		}
 
+		// The page as a JPG with its resolutions set in the JFIF header (libgdiplus saves none).
+		string Jpg(string png, int dpiX, int dpiY)
+		{
+			MemoryStream ms = new MemoryStream();
+			using(Bitmap b = new Bitmap(png))
+				b.Save(ms, ImageFormat.Jpeg);
+			byte[] jpg = ms.ToArray();
+			jpg[13] = 1;
+			jpg[14] = (byte)(dpiX>>8); jpg[15] = (byte)dpiX;
+			jpg[16] = (byte)(dpiY>>8); jpg[17] = (byte)dpiY;
+			string path = Path.ChangeExtension(png, ".jpg");
+			File.WriteAllBytes(path, jpg);
+			return path;
+		}
+
+		static float Number(Match m, int group)
+		{
+			return float.Parse(m.Groups[group].Value, CultureInfo.InvariantCulture);
+		}
+
 		static string Content(PdfReader reader, int page)
 		{
 			return Encoding.GetEncoding(1252).GetString(reader.GetPageContent(page));
@@ -45,10 +67,23 @@ namespace GarraLix
 			MultiPagePDFOCR w = new MultiPagePDFOCR(pdf, OCR.LorlevoLanguage.wl_ENGLISH, "TRIAL NOTICE", true);
 			Assert.Equal("OK", w.BeginWrite());
 			Assert.Equal("OK", w.WritePage(Page("p1", "Quick brown fox")));
-			Assert.Equal("OK", w.WritePage(Page("p2", "Lazy sleeping dog")));
+			// 300x150 dpi: narrower than the page, so right-aligned, and not square.
+			string fax = Jpg(Page("p2", "Lazy sleeping dog"), 300, 150);
+			Assert.Equal("OK", w.WritePage(fax));
+			// 100x50 dpi: 9x6 inches, so shrunk to the page width.
+			Assert.Equal("OK", w.WritePage(Jpg(Page("p6", "Quick brown fox"), 100, 50)));
 			Assert.Equal("OK", w.EndWrite());
 			PdfReader reader = new PdfReader(pdf);
-			Assert.Equal(2, reader.NumberOfPages);
+			Assert.Equal(3, reader.NumberOfPages);
+			// The hidden word starts where the pictured one does.
+			ArrayList words = new ArrayList();
+			Assert.Equal("OK", OCR.OCRIt(fax, words, OCR.LorlevoLanguage.wl_ENGLISH));
+			Match image = Regex.Match(Content(reader, 2), @"([\d.]+) 0 0 [\d.]+ ([\d.]+) [\d.]+ cm");
+			Match word = Regex.Match(Content(reader, 2), @"1 0 0 1 ([\d.]+) [\d.]+ Tm\s*\(sleeping\)Tj");
+			Assert.Equal(Number(image, 2)+((OCRWord) words[1]).Left*Number(image, 1)/900, Number(word, 1), 0.5);
+			// The shrunk image keeps its 9:6 shape.
+			image = Regex.Match(Content(reader, 3), @"([\d.]+) 0 0 ([\d.]+) [\d.-]+ [\d.]+ cm");
+			Assert.Equal(1.5, Number(image, 1)/Number(image, 2), 0.01);
 			Assert.Contains("(Quick)Tj", Content(reader, 1));
 			Assert.Contains("(fox)Tj", Content(reader, 1));
 			Assert.Contains("(sleeping)Tj", Content(reader, 2));
