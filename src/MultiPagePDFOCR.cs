@@ -206,6 +206,8 @@ public class MultiPagePDFOCR
             
             PdfContentByte cb = writer.DirectContent;
             BaseFont bf =  BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1252, false);
+            // The image's left edge: it is right-aligned, and the words start from there too.
+            float imgLeft = iTextSharp.text.PageSize.A4.Width-img2.ScaledWidth-document.LeftMargin;
             // Text is drawn before the image, so the image covers it and the words stay searchable
             // but not visible.
             if(ocrRecs.Count>0)
@@ -225,8 +227,7 @@ public class MultiPagePDFOCR
                         if(fontY==0)
                             fontY=.1F;
                         cb.SetFontAndSize(bf, fontY);
-                        // The image is right-aligned below, so x starts at its left edge.
-                        float x = iTextSharp.text.PageSize.A4.Width-img2.ScaledWidth-document.LeftMargin+oneWord.Left*dpiX;
+                        float x = imgLeft+oneWord.Left*dpiX;
                         float y = oneWord.Top*dpiY;
                         // Flips from top-down image coordinates to PDF's bottom-up ones, with the
                         // baseline one font height below the box top.
@@ -244,7 +245,7 @@ public class MultiPagePDFOCR
     	    
             cb.BeginLayer(layer1);
             // The image is right-aligned and placed against the top, below the trial header space.
-            img2.SetAbsolutePosition(iTextSharp.text.PageSize.A4.Width-img2.ScaledWidth-document.LeftMargin, iTextSharp.text.PageSize.A4.Height-img2.ScaledHeight-document.TopMargin-trialSize);
+            img2.SetAbsolutePosition(imgLeft, iTextSharp.text.PageSize.A4.Height-img2.ScaledHeight-document.TopMargin-trialSize);
             cb.AddImage(img2);
             cb.EndLayer();
     
