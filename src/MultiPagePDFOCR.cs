@@ -156,8 +156,7 @@ public class MultiPagePDFOCR
 				}
 			}
             document.NewPage();
-            int fname = imgPath.LastIndexOf(".");
-            string ext = imgPath.Substring(fname+1);
+            string ext = imgPath.Substring(pos+1);
             System.Drawing.Imaging.ImageFormat imgFormat;
             switch(ext.ToUpper())
             {
@@ -183,13 +182,10 @@ public class MultiPagePDFOCR
 
             // Each side is scaled by its own resolution. For example, at 300 dpi 72/300*100
             // gives 24%, so 2480 pixels become 595.2 points.
-            float fac = (float)72/img.VerticalResolution*100;
-            img2.ScalePercent((float)72/img.HorizontalResolution*100, fac);
+            img2.ScalePercent(dpiX*100, dpiY*100);
             float resizeY = iTextSharp.text.PageSize.A4.Height-document.TopMargin-document.BottomMargin-trialSize;
             float resizeX = iTextSharp.text.PageSize.A4.Width-document.LeftMargin-document.RightMargin;
 
-            float rescaleX = img2.ScaledWidth - resizeX;
-            float rescaleY = img2.ScaledHeight - resizeY;
             if(img2.ScaledHeight > resizeY || img2.ScaledWidth > resizeX)
             {
                 float tmpX = img2.ScaledWidth;
