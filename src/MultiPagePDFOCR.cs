@@ -177,12 +177,12 @@ public class MultiPagePDFOCR
             img.Save(ms, imgFormat);
             iTextSharp.text.Image img2 = iTextSharp.text.Image.GetInstance(ms.ToArray());
             // Points per image pixel. For example, at 300 dpi this is 0.24.
-            float dpiX = 72/img.HorizontalResolution;
-            float dpiY = 72/img.VerticalResolution;
+            float pointsPerPixelX = 72/img.HorizontalResolution;
+            float pointsPerPixelY = 72/img.VerticalResolution;
 
             // Each side is scaled by its own resolution. For example, at 300 dpi 72/300*100
             // gives 24%, so 2480 pixels become 595.2 points.
-            img2.ScalePercent(dpiX*100, dpiY*100);
+            img2.ScalePercent(pointsPerPixelX*100, pointsPerPixelY*100);
             float resizeY = iTextSharp.text.PageSize.A4.Height-document.TopMargin-document.BottomMargin-trialSize;
             float resizeX = iTextSharp.text.PageSize.A4.Width-document.LeftMargin-document.RightMargin;
 
@@ -196,8 +196,8 @@ public class MultiPagePDFOCR
                 
                 // After shrinking, both factors are multiplied by the shrink ratio so word boxes
                 // stay aligned with the scaled image.
-                dpiX = dpiX*img2.ScaledWidth/tmpX;
-                dpiY = dpiY*img2.ScaledHeight/tmpY;
+                pointsPerPixelX = pointsPerPixelX*img2.ScaledWidth/tmpX;
+                pointsPerPixelY = pointsPerPixelY*img2.ScaledHeight/tmpY;
             }
             
             PdfContentByte cb = writer.DirectContent;
@@ -208,9 +208,9 @@ public class MultiPagePDFOCR
             // but not visible.
             if(ocrRecs.Count>0)
             {
-                PdfLayer layer1a = new PdfLayer("My2", writer);
+                PdfLayer textLayer = new PdfLayer("My2", writer);
             
-                cb.BeginLayer(layer1a);
+                cb.BeginLayer(textLayer);
                 cb.BeginText();
                 for(i=0;i<ocrRecs.Count;++i)
                 {
@@ -219,12 +219,12 @@ public class MultiPagePDFOCR
                     {
                         // The font size is taken from the word box height. A zero height would
                         // give a zero-size font, so 0.1 is used instead.
-                        float fontY = (oneWord.Bottom-oneWord.Top)*dpiY;
+                        float fontY = (oneWord.Bottom-oneWord.Top)*pointsPerPixelY;
                         if(fontY==0)
                             fontY=.1F;
                         cb.SetFontAndSize(bf, fontY);
-                        float x = imgLeft+oneWord.Left*dpiX;
-                        float y = oneWord.Top*dpiY;
+                        float x = imgLeft+oneWord.Left*pointsPerPixelX;
+                        float y = oneWord.Top*pointsPerPixelY;
                         // Flips from top-down image coordinates to PDF's bottom-up ones, with the
                         // baseline one font height below the box top.
                         cb.SetTextMatrix(x, iTextSharp.text.PageSize.A4.Height-y-document.TopMargin-fontY-trialSize);
@@ -237,9 +237,9 @@ public class MultiPagePDFOCR
                 cb.EndText();
                 cb.EndLayer();
             }
-    	    PdfLayer layer1 = new PdfLayer("My1", writer);
+    	    PdfLayer imageLayer = new PdfLayer("My1", writer);
     	    
-            cb.BeginLayer(layer1);
+            cb.BeginLayer(imageLayer);
             // The image is right-aligned and placed against the top, below the trial header space.
             img2.SetAbsolutePosition(imgLeft, iTextSharp.text.PageSize.A4.Height-img2.ScaledHeight-document.TopMargin-trialSize);
             cb.AddImage(img2);

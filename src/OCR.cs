@@ -89,20 +89,20 @@ namespace GarraLix
       /// </summary>
       public static string OCRIt(string filePath, System.Collections.ArrayList resList, short lang)
       {
-          wsConnector.csConnector Obj= new wsConnector.csConnectorClass();
-          string typ;
-          typ = Obj.Init(filePath, lang);
+          wsConnector.csConnector connector= new wsConnector.csConnectorClass();
+          string status;
+          status = connector.Init(filePath, lang);
           
           // Anything other than "OK" from Init is passed back unchanged as the error text, and no
           // words are read.
-          if(typ != "OK")
-              return typ;
+          if(status != "OK")
+              return status;
 
           double lLeft;
           double lRight;
           double lBottom;
           double lTop;
-          string x;
+          string text;
           for(;;)
           {
               // The coordinates are reset on every pass so a call that leaves them untouched
@@ -113,25 +113,25 @@ namespace GarraLix
               lTop = 0;
               // GetNext takes its arguments as left, right, top, bottom, not in declaration order.
               // It returns sentinel strings for end, no word and error.
-              x = Obj.GetNext(ref lLeft, ref lRight, ref lTop, ref lBottom);
-              if(x=="@END@")
+              text = connector.GetNext(ref lLeft, ref lRight, ref lTop, ref lBottom);
+              if(text=="@END@")
                   break;
-              if(x=="@NONE@")
+              if(text=="@NONE@")
                   continue;
-              if(x.StartsWith("@ERROR@"))
+              if(text.StartsWith("@ERROR@"))
               {
                   // Strips the seven-character "@ERROR@" prefix and returns only the message.
-                  return x.Substring(7);
+                  return text.Substring(7);
               }
               OCRWord oneWord = new OCRWord();
               oneWord.Left = (float) lLeft;
               oneWord.Right = (float) lRight;
               oneWord.Top = (float) lTop;
               oneWord.Bottom = (float) lBottom;
-              oneWord.Text = x;
+              oneWord.Text = text;
               resList.Add(oneWord);
           }
-          return typ;
+          return status;
       }
   }
 	/// <summary>
