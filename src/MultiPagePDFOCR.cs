@@ -196,8 +196,8 @@ public class MultiPagePDFOCR
                 
                 // After shrinking, both factors are multiplied by the shrink ratio so word boxes
                 // stay aligned with the scaled image.
-                pointsPerPixelX = pointsPerPixelX*img2.ScaledWidth/tmpX;
-                pointsPerPixelY = pointsPerPixelY*img2.ScaledHeight/tmpY;
+                pointsPerPixelX = pointsPerPixelX*shrink;
+                pointsPerPixelY = pointsPerPixelY*shrink;
             }
             
             PdfContentByte cb = writer.DirectContent;
